@@ -77,7 +77,7 @@ public sealed class Installer
     private void Report(string message, double fraction) =>
         Progress?.Invoke(message, Math.Clamp(fraction, 0, 1));
 
-    public async Task InstallAsync(IReadOnlyList<Component> components, CancellationToken ct)
+    public async Task InstallAsync(IReadOnlyList<Component> components, CancellationToken ct = default)
     {
         if (components.Count == 0)
             throw new InvalidOperationException(Text.Get("Nothing selected to install.", "Ничего не выбрано для установки."));
