@@ -364,6 +364,7 @@ public sealed class Installer
             string script = string.Join("\r\n", lines) + "\r\n";
             // The script is written in the OEM code page, the console's default for batch files,
             // so paths with non-ASCII letters, such as a Cyrillic user name, stay intact.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Encoding encoding = Encoding.GetEncoding(
                 System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
             File.WriteAllText(cleanup, script, encoding);
