@@ -359,7 +359,7 @@ public sealed class Installer
                 $"reg delete \"HKCU\\{RegistryKey}\" /f >nul 2>&1",
                 $"reg delete \"HKCU\\{StyleExtensionKey}\" /f >nul 2>&1",
                 $"reg delete \"HKCU\\{StyleProgIdKey}\" /f >nul 2>&1",
-                "start \"\" /b cmd /c \"ping -n 3 127.0.0.1 >nul & rmdir /s /q \"\"" + InstallRoot + "\"\"\""
+                "start \"\" /b cmd /c \"ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + InstallRoot + "\"\""
             ]);
             string script = string.Join("\r\n", lines) + "\r\n";
             // The script is written in the OEM code page, the console's default for batch files,

@@ -43,6 +43,8 @@ internal sealed class SetupWindow : Window
     /// matches the last attempted install.
     /// </summary>
     List<Component> _chosen = [];
+    // The choice page's last Refresh handler, kept so the next visit can unhook it from the cards.
+    Action? _refresh;
 
     // The bar fills as files arrive. A Border rather than a WPF ProgressBar,
     // so the fill can animate instead of snapping.
@@ -342,10 +344,11 @@ internal sealed class SetupWindow : Window
         // Install is enabled only while at least one card is on, and Refresh runs once now so the
         // new button starts in the right state.
         void Refresh() => install.IsEnabled = _hub.IsOn || _companion.IsOn;
-        _hub.Changed -= Refresh;
-        _companion.Changed -= Refresh;
-        _hub.Changed += Refresh;
-        _companion.Changed += Refresh;
+        _hub.Changed -= _refresh;
+        _companion.Changed -= _refresh;
+        _refresh = Refresh;
+        _hub.Changed += _refresh;
+        _companion.Changed += _refresh;
         Refresh();
 
         _body.Content = panel;

@@ -16,7 +16,8 @@ public sealed class InstallerTests : IDisposable
     static InstallerTests()
     {
         // Local app data must exist before Installer is first touched, or InstallRoot is relative.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("galnomex-").FullName);
+        // The space stands for a profile named with a first and last name.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("galnomex user-").FullName);
     }
 
     readonly HttpListener _server = new();
@@ -94,6 +95,8 @@ public sealed class InstallerTests : IDisposable
         string script = File.ReadAllText(Path.Combine(Installer.InstallRoot, "uninstall.cmd"));
         Assert.Contains("taskkill /f /im " + Component.Hub.Exe, script);
         Assert.Contains("taskkill /f /im " + Component.Companion.Exe, script);
+        // The detached cleanup's cmd /c strips one outer pair of quotes, so the path keeps one pair.
+        Assert.Contains("rmdir /s /q \"" + Installer.InstallRoot + "\"\"\r\n", script);
     }
 
     [Fact]
