@@ -240,7 +240,7 @@ internal sealed class SetupWindow : Window
     /// </summary>
     static StackPanel Pair(Button left, Button right)
     {
-        var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
         panel.Children.Add(left);
         panel.Children.Add(right);
         return panel;
@@ -279,7 +279,7 @@ internal sealed class SetupWindow : Window
             Child = new TextBlock { Text = Text.Get("Setup", "Установка"), FontSize = 16, Foreground = Look.Text, VerticalAlignment = VerticalAlignment.Center }
         };
 
-        var lockup = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Top };
+        var lockup = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Top };
         lockup.Children.Add(mark);
         lockup.Children.Add(name);
         lockup.Children.Add(pill);
@@ -411,10 +411,7 @@ internal sealed class SetupWindow : Window
             // Back returns to the choice page, where the same cards keep their state.
             back.Click += (_, _) => ShowChoice();
 
-            var panel2 = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
-            panel2.Children.Add(back);
-            panel2.Children.Add(retry);
-            _footer.Content = panel2;
+            _footer.Content = Pair(back, retry);
         }
     }
 
